@@ -59,6 +59,18 @@ namespace AssistantDLL7
                     case LLMEngine.GPT3_5:
                     case LLMEngine.GPT4:
                     case LLMEngine.GPT4_128:
+                        if (i > 0 && gptResponse != null)
+                        {
+                            llm.Request.Prompt = $"{gptResponse.Response}\n\n{llm.Request.Prompt}";
+                        }
+
+                        gptResponse = await new ChatGPT4Client(llm.Request.ModelName, llm.ApiKey).GetCompletion(llm.Request);
+
+                        if (!gptResponse.Success)
+                        {
+                            return gptResponse;
+                        }
+
                         break;
                     case LLMEngine.ClaudeLow:
                     case LLMEngine.ClaudeMedium:

@@ -144,7 +144,7 @@ namespace AssistantDLL7
                 PresencePenalty = (float)request.PresencePenalty,
             };
 
-            if (request.StopMark.Length != 0)
+            if (request.StopMark != null && request.StopMark.Length != 0)
             {
                 foreach (string stop in request.StopMark)
                 {
@@ -279,6 +279,7 @@ namespace AssistantDLL7
             GPTResponse result;
 
             messages = new List<ChatMessage>();
+            int chatRowID = 0;
 
             // Temperature
 
@@ -315,6 +316,8 @@ namespace AssistantDLL7
                             result = new GPTResponse() { Success = false, Response = "Error: Chat does not exist. Start new chat and try again.", FinishReason = "" };
                             return result;
                         }
+
+                        chatRowID = chat.chatID;
 
                         // Настройки из последнего запроса
 
@@ -444,6 +447,7 @@ namespace AssistantDLL7
                     var chatResult = chatManager.CreateChat(request.UserID, _modelID);
                     result.ChatID = chatResult.Item2;
                     request.ChatID = chatResult.Item2;
+                    chatRowID = chatResult.Item1;
                 }
             }
             catch { }
@@ -459,6 +463,10 @@ namespace AssistantDLL7
             // Логгируем запрос
             var res = BalanceHelper.LogQuery(result.Success, 1, request.Prompt, result.Response, result.TokensUsed, result.InputTokens, (result.TokensUsed - result.InputTokens), 0, trace, true);
             result.QueryID = res.Result;
+
+            // Join the answered turn to its chat, so that the next turn reads it as history
+            if (result.Success && chatRowID > 0)
+                new ChatManager().AddChatRetroMessage(chatRowID, request.Prompt, result.Response, request.PromptAssistance);
 
             return result;
         }
@@ -647,7 +655,7 @@ namespace AssistantDLL7
             catch (Exception ex)
             {
                 // Обработка ошибок
-                var info = new ImageInfo(null, "", 512, 512);
+                var info = new ImageInfo((GeneratedImage)null, "", 512, 512);
                 info.ErrorMessage = ex.Message; // Сохранение сообщения об ошибке
                 return info;
             }

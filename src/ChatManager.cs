@@ -15,6 +15,14 @@ public class ChatManager
 
     public void DestroyChat(Guid chatID)
     {
+        using (var db = new IADBContext(Constants.ConnString))
+        {
+            var chatObj = db.Chats.FirstOrDefault(q => q.UID == chatID);
+            if (chatObj == null)
+                return;
+            chatObj.Deleted = true;
+            db.SaveChanges();
+        }
     }
 
     // Check to see if the user can use the chat.

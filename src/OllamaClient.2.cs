@@ -93,11 +93,10 @@ namespace AssistantDLL7
         public string Format { get; set; }
         public string Family { get; set; }
         /// <summary>
-        /// ParameterSize and QuantizationLevel are typed as long, so the JSON must carry them as
-        /// numbers for deserialization to succeed.
+        /// The server sends ParameterSize and QuantizationLevel as text, such as "8.0B" and "Q4_0".
         /// </summary>
-        public long ParameterSize { get; set; }
-        public long QuantizationLevel { get; set; }
+        public string ParameterSize { get; set; }
+        public string QuantizationLevel { get; set; }
     }
 
     public class OllamaModelsResponse

@@ -83,7 +83,7 @@ namespace AssistantDLL7
 
                 var content = await response.Content.ReadAsStringAsync();
                 var result = JsonSerializer.Deserialize<OllamaModelsResponse>(content, 
-                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower });
                 
                 return result?.Models ?? new List<OllamaModel>();
             }
@@ -129,7 +129,7 @@ namespace AssistantDLL7
 
                 var responseContent = await response.Content.ReadAsStringAsync();
                 return JsonSerializer.Deserialize<OllamaModelInfo>(responseContent,
-                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower });
             }
             catch (Exception ex)
             {
@@ -253,7 +253,7 @@ namespace AssistantDLL7
 
                 var responseContent = await response.Content.ReadAsStringAsync();
                 var ollamaResponse = JsonSerializer.Deserialize<OllamaGenerateResponse>(responseContent,
-                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower });
 
                 var result = new GPTResponse()
                 {
@@ -308,6 +308,7 @@ namespace AssistantDLL7
             try
             {
                 var messages = new List<OllamaChatMessage>();
+                int chatRowID = 0;
 
                 // Load history from database
                 if (ChatID != Guid.Empty && ChatID != Constants.NoChat)
@@ -327,6 +328,7 @@ namespace AssistantDLL7
                                 };
                             }
 
+                            chatRowID = chat.chatID;
                             foreach (var query in chat.Queries.Where(x => x.QuerySuccess).ToList())
                             {
                                 messages.Add(new OllamaChatMessage { Role = "user", Content = query.Text });
@@ -388,7 +390,7 @@ namespace AssistantDLL7
 
                 var responseContent = await response.Content.ReadAsStringAsync();
                 var ollamaResponse = JsonSerializer.Deserialize<OllamaChatResponse>(responseContent,
-                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                    new JsonSerializerOptions { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower });
 
                 var result = new GPTResponse()
                 {
@@ -407,6 +409,7 @@ namespace AssistantDLL7
                     var p = h.CreateChat(request.UserID, _modelID);
                     result.ChatID = p.Item2;
                     request.ChatID = p.Item2;
+                    chatRowID = p.Item1;
                 }
 
                 // Log the query
@@ -432,6 +435,12 @@ namespace AssistantDLL7
 
                     var queryID = logTask.Result;
                     result.QueryID = queryID;
+                }
+
+                // Join the answered turn to its chat, so that the next turn reads it as history
+                if (chatRowID > 0)
+                {
+                    new ChatManager().AddChatRetroMessage(chatRowID, request.Prompt, result.Response, request.PromptAssistance);
                 }
 
                 return result;

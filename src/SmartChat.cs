@@ -34,6 +34,7 @@ namespace AssistantDLL7
         /// </summary>
         public int TotalTokens => Messages.Sum(m => m.Tokens);
         public int TotalTokensOptimized => Messages.Sum(m => m.TokensOptimized);
+        [JsonProperty] // read back from the chat file, so a loaded chat keeps the ID its file is named after
         public Guid ChatId { get; private set; }
 
         /// <summary>

@@ -13,7 +13,9 @@ public class IADBContext : DbContext
     public static DbContextOptions GetOptions(string connectionStringOrName)
     {
         var b = new DbContextOptionsBuilder<IADBContext>();
-        b.UseSqlServer(connectionStringOrName);
+        // EF6 entity connection strings carry the SQL Server string as "provider connection string"
+        var csb = new System.Data.Common.DbConnectionStringBuilder { ConnectionString = connectionStringOrName };
+        b.UseSqlServer(csb.TryGetValue("provider connection string", out var providerString) ? (string)providerString : connectionStringOrName);
         return b.Options;
     }
 
@@ -58,6 +60,7 @@ public class IADBContext : DbContext
     {
         if (!optionsBuilder.IsConfigured)
             optionsBuilder.UseSqlServer("data source=lpc:.;initial catalog=IADB;persist security info=True;user id=WebServiceUser;password=<password>;MultipleActiveResultSets=True;Encrypt=false");
+        optionsBuilder.UseLazyLoadingProxies();
     }
 
     protected override void OnModelCreating(ModelBuilder modelBuilder)

@@ -1,0 +1,9 @@
+namespace AssistantDLL7
+{
+    public enum GPTModelStrength
+    {
+        Low,
+        Medium,
+        High
+    }
+}
