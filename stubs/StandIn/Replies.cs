@@ -11,7 +11,7 @@ namespace StandIn;
 
 internal record Turn(string Role, string Text);
 
-internal record Answer(string Text, string FinishReason, int PromptWords, int AnswerWords);
+internal record Answer(string Text, string FinishReason, int PromptWords, int AnswerWords, string? StopSequence);
 
 internal static class Replies
 {
@@ -31,18 +31,22 @@ internal static class Replies
 
         var reply = $"{text} [messages: {turns.Count}]";
         var finish = "stop";
+        string? stopped = null;
         foreach (var stop in stops ?? [])
         {
             var at = string.IsNullOrEmpty(stop) ? -1 : reply.IndexOf(stop, StringComparison.Ordinal);
             if (at >= 0)
+            {
                 reply = reply[..at];
+                stopped = stop;
+            }
         }
         if (maxTokens > 0 && CountWords(reply) > maxTokens)
         {
             reply = string.Join(" ", Words(reply).Take(maxTokens.Value));
             finish = "length";
         }
-        return new Answer(reply, finish, turns.Sum(t => CountWords(t.Text)), CountWords(reply));
+        return new Answer(reply, finish, turns.Sum(t => CountWords(t.Text)), CountWords(reply), stopped);
     }
 
     /// <summary>Text of a message content that is either a string or an array of text parts.</summary>

@@ -171,9 +171,7 @@ internal static class Services
         var turns = TurnsOf(body["messages"]);
         if (body["system"] != null)
             turns.Insert(0, new Turn("system", Replies.TextOf(body["system"])));
-        var stops = Replies.StopsOf(body["stop_sequences"]);
-        var answer = Replies.Make(turns, IntOf(body["max_tokens"]), stops);
-        var stopped = stops.FirstOrDefault(s => s.Length > 0 && (turns.LastOrDefault(t => t.Role == "user")?.Text ?? "").Contains(s));
+        var answer = Replies.Make(turns, IntOf(body["max_tokens"]), Replies.StopsOf(body["stop_sequences"]));
         return Results.Json(new
         {
             id = Id("msg_"),
@@ -181,8 +179,8 @@ internal static class Services
             role = "assistant",
             model = body["model"]?.GetValue<string>() ?? "",
             content = new[] { new { type = "text", text = answer.Text } },
-            stop_reason = answer.FinishReason == "length" ? "max_tokens" : stopped != null ? "stop_sequence" : "end_turn",
-            stop_sequence = stopped,
+            stop_reason = answer.FinishReason == "length" ? "max_tokens" : answer.StopSequence != null ? "stop_sequence" : "end_turn",
+            stop_sequence = answer.StopSequence,
             usage = new { input_tokens = answer.PromptWords, output_tokens = answer.AnswerWords }
         });
     }
