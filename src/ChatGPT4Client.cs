@@ -85,6 +85,8 @@ namespace AssistantDLL7
         public async Task<GPTResponse> GetCompletion(GPTRequest request)
         {
             GPTResponse result;
+            if (String.IsNullOrEmpty(request.ModelName))
+                request.ModelName = _defaultModel;
             if (request.UserID > 0)
             {
                 if (request.MaxTokens != 0)
@@ -189,7 +191,7 @@ namespace AssistantDLL7
             // Логгируем запрос
             if (request.UserID > 0)
             {
-                var res = BalanceHelper.LogQuery(result.Success, 1, request.Prompt, result.Response, result.TokensUsed, result.InputTokens, (result.TokensUsed - result.InputTokens), 0, trace, true);
+                var res = BalanceHelper.LogQuery(result.Success, 1, request.Prompt, result.Response, result.InputTokens + result.TokensUsed, result.InputTokens, result.TokensUsed, request.UserID, trace, true);
                 result.QueryID = res.Result;
             }
 
@@ -288,12 +290,6 @@ namespace AssistantDLL7
             float? fp = (float)request.FreqPenalty;
             float? pp = (float)request.PresencePenalty;
 
-            float minTemp = GetMinTemperature(request.ModelName);
-            if (temp < minTemp)
-            {
-                temp = minTemp;
-            }
-
             int minTokens = GetMinTokenCount(request.ModelName);
             if (request.MaxTokens < minTokens)
             {
@@ -324,10 +320,10 @@ namespace AssistantDLL7
                         Models.Query query = chat.Queries.FirstOrDefault();
                         if (query != null)
                         {
-                            temp = (float)query.Temperature.GetValueOrDefault();
-                            tp = (float)query.TopP.GetValueOrDefault();
-                            fp = (float)query.FreqPenalty.GetValueOrDefault();
-                            pp = (float)query.PresencePenalty.GetValueOrDefault();
+                            temp = (float?)query.Temperature ?? temp;
+                            tp = (float?)query.TopP ?? tp;
+                            fp = (float?)query.FreqPenalty ?? fp;
+                            pp = (float?)query.PresencePenalty ?? pp;
                         }
 
                         // Включаем в контекст переписку
@@ -368,6 +364,12 @@ namespace AssistantDLL7
                         }
                     }
                 }
+            }
+
+            float minTemp = GetMinTemperature(request.ModelName);
+            if (temp < minTemp)
+            {
+                temp = minTemp;
             }
 
             // Формируем запрос
@@ -461,7 +463,7 @@ namespace AssistantDLL7
             }
 
             // Логгируем запрос
-            var res = BalanceHelper.LogQuery(result.Success, 1, request.Prompt, result.Response, result.TokensUsed, result.InputTokens, (result.TokensUsed - result.InputTokens), 0, trace, true);
+            var res = BalanceHelper.LogQuery(result.Success, 1, request.Prompt, result.Response, result.InputTokens + result.TokensUsed, result.InputTokens, result.TokensUsed, request.UserID, trace, true);
             result.QueryID = res.Result;
 
             // Join the answered turn to its chat, so that the next turn reads it as history

@@ -52,7 +52,6 @@ namespace AssistantDLL7
                 return "Error: Authentication failed.";
             }
             request.UserID = _userID;
-            if (string.IsNullOrEmpty(request.ModelName)) request.ModelName = engineUID;
             var engineKey = BalanceHelper.GetUserAPIKey(_userID, engineUID);
             var chat = new ChatGPT4Client(engineUID, engineKey);
             request.UserID = _userID;

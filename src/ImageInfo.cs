@@ -46,7 +46,7 @@ namespace AssistantDLL7
         {
             URL = imageURL;
             Prompt = prompt;
-            Success = true;
+            Success = !string.IsNullOrEmpty(imageURL);
             TokensUsed = ImageTokenEstimator.EstimateTokensForGptImage1(prompt, width, height);
         }
     }

@@ -279,10 +279,10 @@ namespace AssistantDLL7
                         (byte)_modelID, 
                         request.Prompt, 
                         result.Response, 
-                        result.TokensUsed, 
+                        result.InputTokens + result.TokensUsed, 
                         result.InputTokens, 
-                        result.TokensUsed - result.InputTokens, 
-                        0, 
+                        result.TokensUsed, 
+                        request.UserID, 
                         haveTrace, 
                         true);
                     var queryID = logTask.Result;
@@ -426,10 +426,10 @@ namespace AssistantDLL7
                         (byte)_modelID, 
                         request.Prompt, 
                         result.Response, 
-                        result.TokensUsed, 
+                        result.InputTokens + result.TokensUsed, 
                         result.InputTokens, 
-                        result.TokensUsed - result.InputTokens, 
-                        0, 
+                        result.TokensUsed, 
+                        request.UserID, 
                         haveTrace, 
                         true);
 

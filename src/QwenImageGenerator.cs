@@ -50,19 +50,19 @@ public static class QwenImageGenerator
         // of the finished image, which is why the polling below is needed.
         request.Headers.Add("X-DashScope-Async", "enable");  // Required for async generation
 
-        var response = await client.SendAsync(request);
-        string responseContent = await response.Content.ReadAsStringAsync();
-
-        if (!response.IsSuccessStatusCode)
-        {
-            Console.WriteLine($"Error: {response.StatusCode} - {responseContent}");
-            // A rejected submission returns before any parsing, so the body is only logged.
-            return null;
-        }
-
-        // If success, retrieve task ID and check status
         try
         {
+            var response = await client.SendAsync(request);
+            string responseContent = await response.Content.ReadAsStringAsync();
+
+            if (!response.IsSuccessStatusCode)
+            {
+                Console.WriteLine($"Error: {response.StatusCode} - {responseContent}");
+                // A rejected submission returns before any parsing, so the body is only logged.
+                return null;
+            }
+
+            // If success, retrieve task ID and check status
             using var doc = JsonDocument.Parse(responseContent);
             var root = doc.RootElement;
             // GetProperty throws when output or task_id is missing, and the catch below turns that
@@ -105,7 +105,7 @@ public static class QwenImageGenerator
         }
         catch (Exception ex)
         {
-            // Parsing failures, missing properties and network errors during polling all end here
+            // Parsing failures, missing properties and network errors during submission or polling all end here
             // and produce null.
             Console.WriteLine("Exception: " + ex.Message);
         }

@@ -64,7 +64,9 @@ namespace AssistantDLL7
         /// These two counters only grow when DeleteShiftedMessages is false, because deleted
         /// messages are not counted.
         /// </summary>
+        [JsonProperty]
         public int MsgShiftedCount { get; private set; }
+        [JsonProperty]
         public int TokensShiftedCount { get; private set; }
         public int ContextMessageCount => Messages.Count(x => !x.Shifted);
 
@@ -74,10 +76,12 @@ namespace AssistantDLL7
         /// Increased once per AddMessage and never decreased, so it stays the full total even after
         /// old messages are deleted.
         /// </summary>
+        [JsonProperty]
         public int OriginalMsgCount { get; private set; }
 
         //Getting context
         public List<SmartChatMessage> ContextMessages => Messages.Where(x => !x.Shifted).ToList();
+        [JsonProperty]
         public DateTime DateCreated { get; private set; } = DateTime.Now;
         /// <summary>
         /// Starts one hour ahead, then AddMessage resets it to now plus ExpirationMinutes;
@@ -191,6 +195,9 @@ namespace AssistantDLL7
         /// </summary>
         private void RemoveMessage(int index)
         {
+            // The index counts context messages; find that message's place among all messages
+            index = Messages.IndexOf(ContextMessages[index]);
+
             //Get paired message if exists
             string pairTag = Messages[index].PairTag;
 

@@ -91,6 +91,9 @@ internal static class Services
     private static async Task<IResult> ChatCompletion(HttpRequest request)
     {
         var body = await BodyOf(request);
+        var temperature = body["temperature"] is JsonValue t ? t.GetValue<double>() : 1;
+        if ((body["model"]?.GetValue<string>() ?? "").StartsWith("gpt-5") && temperature != 1)
+            return Results.Json(new { error = new { message = $"Unsupported value: 'temperature' does not support {temperature} with this model. Only the default (1) value is supported.", type = "invalid_request_error", param = "temperature", code = "unsupported_value" } }, statusCode: 400);
         var answer = Replies.Make(TurnsOf(body["messages"]), IntOf(body["max_completion_tokens"]) ?? IntOf(body["max_tokens"]), Replies.StopsOf(body["stop"]));
         return Results.Json(new
         {
@@ -188,8 +191,11 @@ internal static class Services
     private static async Task<IResult> ImageTask(HttpRequest request)
     {
         var body = await BodyOf(request);
+        var prompt = body["input"]?["prompt"]?.GetValue<string>() ?? "";
+        if (prompt.Length == 0)
+            return Results.Json(new { code = "InvalidParameter", message = "input.prompt must not be empty", request_id = Guid.NewGuid().ToString() }, statusCode: 400);
         var id = Guid.NewGuid().ToString();
-        ImageTasks[id] = (body["input"]?["prompt"]?.GetValue<string>() ?? "", 0);
+        ImageTasks[id] = (prompt, 0);
         return Results.Json(new { output = new { task_id = id, task_status = "PENDING" }, request_id = Guid.NewGuid().ToString() });
     }
 

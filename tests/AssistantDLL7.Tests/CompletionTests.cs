@@ -58,8 +58,11 @@ public class CompletionTests
     }
 
     [Fact]
-    public async Task ClientRulesOfflineModeStrengthAndTemperature()
+    public async Task ClientRulesSettingsOfflineModeStrengthAndTemperature()
     {
+        var fromSettings = await new ChatGPT4Client("", "").GetCompletion(new GPTRequest { Prompt = "Say hi" });
+        Assert.Equal("Say hi [messages: 1]", fromSettings.Response);
+
         var client = new ChatGPT4Client("gpt-4o", "sk-test") { OfflineMode = true };
         var demo = await client.GetCompletion(new GPTRequest { Prompt = "hi", ModelName = "gpt-4o" });
         Assert.Equal("This is a demo response from gpt-4o", demo.Response);
@@ -96,15 +99,25 @@ public class CompletionTests
     }
 
     [Fact]
-    public async Task LegacyCompletionSpendsTheUsersBudget()
+    public async Task CompletionsLogTheUserAndSpendTheAnswersTokens()
     {
         var user = _fixture.AddUser("tok-legacy", budget: 1000);
         var ia = new IA();
         Assert.Equal("print hello [messages: 1]", await ia.QueryGeneric("print hello", user, "DaVinci"));
         Assert.Equal("def f(): [messages: 1]", await ia.QueryCodex("def f():", user));
 
+        var chat = await new IA("tok-legacy").QueryComplete(new GPTRequest { Prompt = "three word prompt" });
+        using var ollama = new OllamaClient(_fixture.Server.OllamaUrl);
+        var local = await ollama.GetCompletion(new GPTRequest { Prompt = "a local prompt", UserID = user });
+
         using var db = new IADBContext();
-        Assert.Equal(1000 - 4 - 4, db.Users.Single(u => u.userID == user).TokenBudget);
+        Assert.Equal(1000 - 4 - 4 - 5 - 5, db.Users.Single(u => u.userID == user).TokenBudget);
+        foreach (var (response, prompt) in new[] { (chat, "three word prompt"), (local, "a local prompt") })
+        {
+            var logged = db.Queries.Single(q => q.queryID == response.QueryID);
+            Assert.Equal((user, prompt), (logged.userID, logged.Text));
+            Assert.Equal((8, 3, 5), (logged.TotalTokens, logged.QueryTokens, logged.ResponseTokens));
+        }
     }
 
     [Fact]

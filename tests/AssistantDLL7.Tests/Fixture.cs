@@ -57,6 +57,7 @@ public sealed class Fixture : IAsyncLifetime
         AddEngine("llama3.2", ollama);
 
         db.Settings.Add(new Setting { Key = "defaultoaikey", ValueString = "sk-default", dtCreated = now });
+        db.Settings.Add(new Setting { Key = "defaultoaimodel", ValueString = "gpt-5-mini", dtCreated = now });
         db.ChatCommands.Add(new ChatCommand { Keyword = "ask", engine = gpt4o, macs = { mac } });
         var profile = new oaiProfile { UID = "fix", engine = davinci, Template = "Fix [$code] in [$$lang][$stop]", StopSequence = "###", Prefix = ">> ", MaxTokens = 50 };
         db.oaiProfiles.Add(profile);

@@ -29,7 +29,11 @@ public class ServiceTests
         Assert.StartsWith("https://api.openai.com/standin-images/", dallE.URL);
 
         var qwen = await ia.GenerateImageQwen("a blue cat", "sk-qwen");
+        Assert.True(qwen.Success);
         Assert.StartsWith("https://dashscope.aliyuncs.com/standin-images/", qwen.URL);
+        var refused = await ia.GenerateImageQwen("", "sk-qwen");
+        Assert.False(refused.Success);
+        Assert.Null(refused.URL);
 
         Assert.False(new IA("tok-keyless").GenerateImageGPT1("a red fox", ImageSize.SizeAuto).Success);
     }

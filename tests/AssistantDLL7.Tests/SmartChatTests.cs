@@ -39,21 +39,33 @@ public class SmartChatTests
     }
 
     [Fact]
-    public void ContextShiftingDropsOrShiftsTaggedPairs()
+    public async Task ContextShiftingDropsOrShiftsTaggedPairs()
     {
         foreach (var delete in new[] { true, false })
         {
             var chat = new SmartChat { AutoOptimizeMessages = false, ContextShiftMsgCount = 4, DeleteShiftedMessages = delete };
-            chat.AddMessage("be helpful", "system");
-            chat.AddMessage("question one", "user", "1");
-            chat.AddMessage("answer one", "assistant", "1");
-            chat.AddMessage("question two", "user", "2");
-            chat.AddMessage("answer two", "assistant", "2");
+            AddTaggedPairs(chat, 3);
 
-            Assert.Equal(new[] { "be helpful", "question two", "answer two" }, chat.ContextMessages.Select(m => m.Message));
-            Assert.Equal(delete ? 3 : 5, chat.Messages.Count);
-            Assert.Equal(delete ? 0 : 2, chat.MsgShiftedCount);
-            Assert.Equal(5, chat.OriginalMsgCount);
+            Assert.Equal(new[] { "be helpful", "question 3", "answer 3" }, chat.ContextMessages.Select(m => m.Message));
+            Assert.Equal(delete ? 3 : 7, chat.Messages.Count);
+            Assert.Equal(delete ? 0 : 4, chat.MsgShiftedCount);
+            Assert.Equal(7, chat.OriginalMsgCount);
+
+            // Token shifting alone: before each new message the context falls below the limit.
+            var byTokens = new SmartChat { AutoOptimizeMessages = false, ContextShiftMsgCount = 0, ContextShiftTokensCount = 6, DeleteShiftedMessages = delete };
+            await Task.Run(() => AddTaggedPairs(byTokens, 4)).WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(new[] { "be helpful", "question 4", "answer 4" }, byTokens.ContextMessages.Select(m => m.Message));
+            Assert.Equal(delete ? 0 : 6, byTokens.MsgShiftedCount);
+        }
+    }
+
+    private static void AddTaggedPairs(SmartChat chat, int count)
+    {
+        chat.AddMessage("be helpful", "system");
+        for (var i = 1; i <= count; i++)
+        {
+            chat.AddMessage("question " + i, "user", i.ToString());
+            chat.AddMessage("answer " + i, "assistant", i.ToString());
         }
     }
 
@@ -74,6 +86,8 @@ public class SmartChatTests
 
         var preloaded = new SmartChatManager(folder, preloadAllChats: true);
         Assert.Equal(chat.ChatId, Assert.Single(preloaded.Chats).ChatId);
+        var fromFile = preloaded.GetChat(chat.ChatId, 7)!;
+        Assert.Equal((1, chat.DateCreated), (fromFile.OriginalMsgCount, fromFile.DateCreated));
         Assert.False(File.Exists(Path.Combine(folder, expired.ChatId.ToString("N") + ".json")));
 
         preloaded.DeleteChat(chat.ChatId);
