@@ -24,7 +24,7 @@ namespace AssistantDLL7
         private int _modelID;
         private const string _defaultModelID = "gpt-5-nano";
         private const string _defaultImageModelID = "gpt-image-1";
-        private const string _connectionString = "metadata=res://*/IADBModel.csdl|res://*/IADBModel.ssdl|res://*/IADBModel.msl;provider=System.Data.SqlClient;provider connection string=\"Data Source=lpc:.;User Id=WebServiceUser;Password=<DB_PASSWORD>;Connect Timeout=30;initial catalog=IADB\"";
+        private const string _connectionString = "metadata=res://*/IADBModel.csdl|res://*/IADBModel.ssdl|res://*/IADBModel.msl;provider=System.Data.SqlClient;provider connection string=\"Data Source=lpc:.;Integrated Security=True;Connect Timeout=30;initial catalog=IADB\"";
 
         /// <summary>
         /// Offline mode
@@ -130,7 +130,7 @@ namespace AssistantDLL7
             List<ChatMessage> messages = new List<ChatMessage>();
             messages.Add(new UserChatMessage(request.Prompt));
 
-            decimal minTemp = (decimal)GetMinTemperature(request.ModelName);
+            decimal minTemp = (decimal)GetMinTemperature(_defaultModel);
             if (request.Temperature < minTemp)
             {
                 request.Temperature = minTemp;
@@ -257,7 +257,7 @@ namespace AssistantDLL7
                     if (max_tokens > engineMaxReqTokens)
                         max_tokens = engineMaxReqTokens;
 
-                    if (request.MaxTokens > requestInTokens && request.MaxTokens < engineMaxReqTokens)
+                    if (request.MaxTokens > 0 && request.MaxTokens <= max_tokens)
                     {
                         return true;
                     }
@@ -298,7 +298,7 @@ namespace AssistantDLL7
 
             // Обрабатываем предыдущий чат
 
-            if (ChatID != Guid.Empty && ChatID != Constants.NoChat)
+            if (request.ChatID != Guid.Empty && request.ChatID != Constants.NoChat)
             {
                 if (request.SmartChatObject == null)
                 {
@@ -306,7 +306,7 @@ namespace AssistantDLL7
                     {
                         // Ищем последний чат
 
-                        var chat = db.Chats.Where(q => q.UID == ChatID && q.Deleted == false).FirstOrDefault();
+                        var chat = db.Chats.Where(q => q.UID == request.ChatID && q.Deleted == false).FirstOrDefault();
                         if (chat == null)
                         {
                             result = new GPTResponse() { Success = false, Response = "Error: Chat does not exist. Start new chat and try again.", FinishReason = "" };
@@ -317,7 +317,7 @@ namespace AssistantDLL7
 
                         // Настройки из последнего запроса
 
-                        Models.Query query = chat.Queries.FirstOrDefault();
+                        Models.Query query = chat.Queries.LastOrDefault();
                         if (query != null)
                         {
                             temp = (float?)query.Temperature ?? temp;
@@ -452,7 +452,11 @@ namespace AssistantDLL7
                     chatRowID = chatResult.Item1;
                 }
             }
-            catch { }
+            catch (Exception ex2)
+            {
+                result.Success = false;
+                result.FinishReason = "Error: chat not created. " + ex2.Message;
+            }
 
             bool trace = false;
             if (request.UserID > 0)
@@ -565,8 +569,11 @@ namespace AssistantDLL7
                 if (image != null)
                     return new ImageInfo(image, image.RevisedPrompt, width, height);
             }
-            catch
+            catch (Exception ex)
             {
+                var info = new ImageInfo((GeneratedImage)null, "", 512, 512);
+                info.ErrorMessage = ex.Message;
+                return info;
             }
 
             return null;

@@ -67,8 +67,8 @@ public class ChatGPTAzure
         // Get a ChatClient directly from Azure OpenAI client
         var chatClient = azureClient.GetChatClient(DeploymentName);
         
-        // Check token count and adjust max tokens if needed
-        AdjustRequestMaxTokens(ref request, request.MaxTokens);
+        // Check token count against the engine's limit in the database and adjust max tokens if needed
+        AdjustRequestMaxTokens(ref request);
 
         // Create messages collection
         var messages = new List<ChatMessage>
@@ -195,10 +195,10 @@ public class ChatGPTAzure
             if (promptTokens > maxTokens)
                 return false;
 
-            // For other models, reduce MaxTokens if needed
-            int reducedMaxTokens = request.MaxTokens - promptTokens;
-            if (reducedMaxTokens > maxTokens)
-                reducedMaxTokens = maxTokens;
+            // For other models, reduce MaxTokens to the room the prompt leaves if needed
+            int reducedMaxTokens = maxTokens - promptTokens;
+            if (reducedMaxTokens > request.MaxTokens)
+                reducedMaxTokens = request.MaxTokens;
             request.MaxTokens = reducedMaxTokens;
         }
         

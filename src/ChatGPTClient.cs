@@ -94,6 +94,7 @@ namespace AssistantDLL7
                             maxTokens = user.MaxTokens;
                         }
                         user.QCount += 1;
+                        db.SaveChanges();
                     }
                 }
 
@@ -120,13 +121,13 @@ namespace AssistantDLL7
                     model = EngineName
                 };
 
-                var request = new HttpRequestMessage(HttpMethod.Post, _apiEndpoint);
+                using var request = new HttpRequestMessage(HttpMethod.Post, _apiEndpoint);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _apiKey);
                 request.Content = new StringContent(JsonSerializer.Serialize(requestBody), Encoding.UTF8, "application/json");
 
                 GPTResponse gptResponse = new GPTResponse();
 
-                var response = await _httpClient.SendAsync(request);
+                using var response = await _httpClient.SendAsync(request);
 
                 string responsejson = await response.Content.ReadAsStringAsync();
                 var myBoolean = response.IsSuccessStatusCode;

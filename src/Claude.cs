@@ -78,8 +78,12 @@ public class Claude
     {
         if (model.Contains("-opus"))
             return "Claude 4 Opus";
+        else if (model.Contains("-3-5-sonnet"))
+            return "Claude 3.5 Sonnet";
         else if (model.Contains("-sonnet"))
             return "Claude 4 Sonnet";
+        else if (model.Contains("-3-haiku"))
+            return "Claude 3 Haiku";
         else if (model.Contains("-haiku"))
             return "Claude 3.5 Haiku";
         else if (model == "claude-2.1")

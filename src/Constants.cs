@@ -29,6 +29,6 @@ static class Constants
 
     internal static readonly Guid NoChat = Guid.Parse("11111111111111111111111111111111");
 
-    internal const string ConnStringRaw = "Data Source=lpc:.;User Id=WebServiceUser;Password=<password>;Connect Timeout=30;initial catalog=IADB";
-    internal const string ConnString = @"metadata=res://*/IADBModel.csdl|res://*/IADBModel.ssdl|res://*/IADBModel.msl;provider=System.Data.SqlClient;provider connection string=""Data Source=lpc:.;User Id=WebServiceUser;Password=<password>;Connect Timeout=30;initial catalog=IADB""";
+    internal const string ConnStringRaw = "Data Source=lpc:.;Integrated Security=True;Connect Timeout=30;initial catalog=IADB";
+    internal const string ConnString = @"metadata=res://*/IADBModel.csdl|res://*/IADBModel.ssdl|res://*/IADBModel.msl;provider=System.Data.SqlClient;provider connection string=""Data Source=lpc:.;Integrated Security=True;Connect Timeout=30;initial catalog=IADB""";
 }

@@ -8,7 +8,7 @@ namespace AssistantDLL7
     public class IA
     {
         private const string _latestChatModel = "gpt-5-mini";
-        private const string _connectionString = "metadata=res://*/IADBModel.csdl|res://*/IADBModel.ssdl|res://*/IADBModel.msl;provider=System.Data.SqlClient;provider connection string=\"Data Source=lpc:.;User Id=app_account;Password=<password>;Connect Timeout=30;initial catalog=IADB\"";
+        private const string _connectionString = "metadata=res://*/IADBModel.csdl|res://*/IADBModel.ssdl|res://*/IADBModel.msl;provider=System.Data.SqlClient;provider connection string=\"Data Source=lpc:.;Integrated Security=True;Connect Timeout=30;initial catalog=IADB\"";
         public string LatestChatModel => _latestChatModel;
         private int _userID;
         public bool Authenticated => _userID > 0;
@@ -47,7 +47,7 @@ namespace AssistantDLL7
         }
         public async Task<string> QueryGenericEx(GPTRequest request, string engineUID = "text-davinci-003")
         {
-            if (_userID < 0)
+            if (_userID <= 0)
             {
                 return "Error: Authentication failed.";
             }

@@ -8,7 +8,7 @@ namespace AssistantDLL7
 {
     public class OllamaClient : IDisposable
     {
-        private const string _connectionString = "metadata=res://*/IADBModel.csdl|res://*/IADBModel.ssdl|res://*/IADBModel.msl;provider=System.Data.SqlClient;provider connection string=\"Data Source=lpc:.;User Id=app_account;Password=<password>;Connect Timeout=30;initial catalog=IADB\"";
+        private const string _connectionString = "metadata=res://*/IADBModel.csdl|res://*/IADBModel.ssdl|res://*/IADBModel.msl;provider=System.Data.SqlClient;provider connection string=\"Data Source=lpc:.;Integrated Security=True;Connect Timeout=30;initial catalog=IADB\"";
         private readonly HttpClient _httpClient;
         private string _baseUrl;
         private string _defaultModel;
@@ -276,7 +276,7 @@ namespace AssistantDLL7
                     }
                     var logTask = BalanceHelper.LogQuery(
                         result.Success, 
-                        (byte)_modelID, 
+                        1, 
                         request.Prompt, 
                         result.Response, 
                         result.InputTokens + result.TokensUsed, 
@@ -311,14 +311,14 @@ namespace AssistantDLL7
                 int chatRowID = 0;
 
                 // Load history from database
-                if (ChatID != Guid.Empty && ChatID != Constants.NoChat)
+                if (request.ChatID != Guid.Empty && request.ChatID != Constants.NoChat)
                 {
                     if (request.SmartChatObject == null)
                     {
                         using (var db = new Models.IADBContext(_connectionString))
                         {
-                            var chat = db.Chats.Where(q => q.UID == ChatID && !q.Deleted).FirstOrDefault();
-                            if (chat == null || (request.UserID > 0 && !new ChatManager().UserCanChat(ChatID, request.UserID)))
+                            var chat = db.Chats.Where(q => q.UID == request.ChatID && !q.Deleted).FirstOrDefault();
+                            if (chat == null || (request.UserID > 0 && !new ChatManager().UserCanChat(request.ChatID, request.UserID)))
                             {
                                 return new GPTResponse()
                                 {
@@ -423,7 +423,7 @@ namespace AssistantDLL7
                     }
                     var logTask = BalanceHelper.LogQuery(
                         result.Success, 
-                        (byte)_modelID, 
+                        1, 
                         request.Prompt, 
                         result.Response, 
                         result.InputTokens + result.TokensUsed, 

@@ -77,7 +77,10 @@ public static class QwenImageGenerator
                 // The one-second delay before each poll means at most about sixty seconds are
                 // spent waiting.
                 await Task.Delay(1000);
-                var taskResponse = await client.GetAsync(taskUrl);
+                // The task endpoint asks for the same key as the submission.
+                using var taskRequest = new HttpRequestMessage(HttpMethod.Get, taskUrl);
+                taskRequest.Headers.Add("Authorization", "Bearer " + apiKey);
+                var taskResponse = await client.SendAsync(taskRequest);
                 var taskContent = await taskResponse.Content.ReadAsStringAsync();
                 // Each poll parses a fresh document, and using disposes it at the end of that loop
                 // pass.

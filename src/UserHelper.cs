@@ -12,7 +12,7 @@ using AssistantDLL7.Models;
 namespace AssistantDLL7;
 internal static class UserHelper
 {
-    internal const string ConnectionString = "metadata=res://*/IADBModel.csdl|res://*/IADBModel.ssdl|res://*/IADBModel.msl;provider=System.Data.SqlClient;provider connection string=\"Data Source=lpc:.;User Id=WebServiceUser;Password=<password>;Connect Timeout=30;initial catalog=IADB\"";
+    internal const string ConnectionString = "metadata=res://*/IADBModel.csdl|res://*/IADBModel.ssdl|res://*/IADBModel.msl;provider=System.Data.SqlClient;provider connection string=\"Data Source=lpc:.;Integrated Security=True;Connect Timeout=30;initial catalog=IADB\"";
 
     /// <summary>
     /// Returns null when no user row exists, or when enabledOnly is true and the user is disabled.
@@ -70,9 +70,9 @@ internal static class UserHelper
         if (userID < 0)
             return -1;
 
-        // GetUserRecord runs with enabledOnly at its default of true, so it returns null for a
-        // disabled user as well as for a missing one.
-        var rec = GetUserRecord(userID); // <- caching is handled here
+        // GetUserRecord runs with enabledOnly false, so that a disabled user's record comes back
+        // and is told apart from a missing one below.
+        var rec = GetUserRecord(userID, false); // <- caching is handled here
         if (rec == null)
             return -1;
 
@@ -84,7 +84,7 @@ internal static class UserHelper
 
     /// <summary>
     /// Returns the linked user ID, or -1 when the name is new or not yet linked to a user, or -3
-    /// when the linked ID has no usable record, or -2 from the check below. Only successful results
+    /// when the linked ID has no user row, or -2 when that user is disabled. Only successful results
     /// are cached, keyed by both service UID and user name.
     /// </summary>
     public static int AuthenticateByService(string serviceUID, string userName)
@@ -133,7 +133,7 @@ internal static class UserHelper
             return -1;
 
         // here serviceUIDvalue.valueInt is a valid userID, fetch the user and its rights
-        var rec = GetUserRecord(serviceUIDvalue.valueInt.Value);
+        var rec = GetUserRecord(serviceUIDvalue.valueInt.Value, false);
         if (rec == null)
             return -3;
 

@@ -33,7 +33,7 @@ public class WhisperCloud
             Prompt = prompt,
             Temperature = temperature,
             Language = languageCode,
-            ResponseFormat = AudioTranscriptionFormat.Text
+            ResponseFormat = AudioTranscriptionFormat.Verbose
         };
         var result = new AudioTranscriptionResult();
         try

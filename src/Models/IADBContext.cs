@@ -59,7 +59,7 @@ public class IADBContext : DbContext
     protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
     {
         if (!optionsBuilder.IsConfigured)
-            optionsBuilder.UseSqlServer("data source=lpc:.;initial catalog=IADB;persist security info=True;user id=WebServiceUser;password=<password>;MultipleActiveResultSets=True;Encrypt=false");
+            optionsBuilder.UseSqlServer("data source=lpc:.;initial catalog=IADB;persist security info=True;Integrated Security=True;MultipleActiveResultSets=True;Encrypt=false");
         optionsBuilder.UseLazyLoadingProxies();
     }
 

@@ -45,6 +45,7 @@ public class AzureEngine : TranslationAPI.iTranslator, IDisposable
         request.Headers.Add("Ocp-Apim-Subscription-Key", SubscriptionKey);
         request.Headers.Add("Ocp-Apim-Subscription-Region", Location!);
         var response = await client.SendAsync(request).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
         var responseBody = await response.Content.ReadAsStringAsync();
 
         // An empty body, a null or empty array, or a result with no translations all yield ""
@@ -65,11 +66,11 @@ public class AzureEngine : TranslationAPI.iTranslator, IDisposable
     }
 
     /// <summary>
-    /// The client is static, so this disposes the one instance used by every AzureEngine.
+    /// The client is static and shared by every AzureEngine for the life of the process, so
+    /// disposing one engine leaves it open.
     /// </summary>
     public void Dispose()
     {
-        client?.Dispose();
     }
 
     /// <summary>

@@ -44,7 +44,7 @@ internal static class Services
         app.MapPost("/v1/messages", ClaudeMessage);
         // DashScope
         app.MapPost("/api/v1/services/aigc/text-to-image/image-synthesis", ImageTask);
-        app.MapGet("/api/v1/tasks/{id}", (string id) => PollImageTask(id));
+        app.MapGet("/api/v1/tasks/{id}", (string id, HttpRequest request) => PollImageTask(id, request));
         // Azure Translator and DeepL
         app.MapPost("/translate", AzureTranslate);
         app.MapGet("/v2/languages", () => Results.Json(DeepLTargets.Select(t => new { language = t.Code, name = t.Name, supports_formality = t.Formality })));
@@ -165,6 +165,9 @@ internal static class Services
         }
         if (form["response_format"] == "text")
             return Results.Text(text, "text/plain");
+        // verbose_json adds the language and length of the speech: here every file is English, two words a second.
+        if (form["response_format"] == "verbose_json")
+            return Results.Json(new { task = "transcribe", language = "english", duration = Replies.CountWords(text) / 2.0, text, segments = Array.Empty<object>() });
         return Results.Json(new { text });
     }
 
@@ -188,8 +191,18 @@ internal static class Services
         });
     }
 
+    /// <summary>DashScope refuses a submission or a poll that carries no API key.</summary>
+    private static IResult? DashScopeUnauthorized(HttpRequest request)
+    {
+        var authorization = request.Headers.Authorization.ToString();
+        return authorization.StartsWith("Bearer ") && authorization.Length > "Bearer ".Length ? null
+            : Results.Json(new { code = "InvalidApiKey", message = "No API-key provided.", request_id = Guid.NewGuid().ToString() }, statusCode: 401);
+    }
+
     private static async Task<IResult> ImageTask(HttpRequest request)
     {
+        if (DashScopeUnauthorized(request) is { } refused)
+            return refused;
         var body = await BodyOf(request);
         var prompt = body["input"]?["prompt"]?.GetValue<string>() ?? "";
         if (prompt.Length == 0)
@@ -199,8 +212,10 @@ internal static class Services
         return Results.Json(new { output = new { task_id = id, task_status = "PENDING" }, request_id = Guid.NewGuid().ToString() });
     }
 
-    private static IResult PollImageTask(string id)
+    private static IResult PollImageTask(string id, HttpRequest request)
     {
+        if (DashScopeUnauthorized(request) is { } refused)
+            return refused;
         if (!ImageTasks.TryGetValue(id, out var task))
             return Results.Json(new { code = "InvalidParameter", message = "task not found" }, statusCode: 404);
         ImageTasks[id] = (task.Prompt, task.Polls + 1);

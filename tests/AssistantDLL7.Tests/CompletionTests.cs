@@ -88,6 +88,30 @@ public class CompletionTests
         var stranger = await new IA("tok-other").QueryComplete(new GPTRequest { Prompt = "let me in", ChatID = first.ChatID });
         Assert.False(stranger.Success);
         Assert.Equal("Error: chat does not exist", stranger.Response);
+        Assert.Equal("Error: Authentication failed.", await new IA().QueryGenericEx(new GPTRequest { Prompt = "let me in", ChatID = first.ChatID }, "gpt-4o"));
+
+        // A client of its own, given only the request's chat ID and no model name, carries the turns too.
+        var direct = await new ChatGPT4Client("gpt-4o", "sk-test").GetCompletion(new GPTRequest { Prompt = "third question", ChatID = first.ChatID, UserID = _fixture.MainUser });
+        Assert.Equal("third question [messages: 5]", direct.Response);
+    }
+
+    [Fact]
+    public async Task QueryCompleteFitsTheTokenLimitAndTheCalledModelsTemperature()
+    {
+        var ia = new IA("tok-main");
+        var fits = new GPTRequest { Prompt = "alpha beta gamma delta epsilon", MaxTokens = 3 };
+        Assert.Equal("alpha beta gamma", (await ia.QueryComplete(fits)).Response);
+        Assert.Equal(3, fits.MaxTokens);
+
+        // The engine takes 99% of its 4000 tokens; a limit past the room the prompt leaves is cut to that room.
+        var longPrompt = string.Join(" ", Enumerable.Repeat("cat", 2000));
+        var tooMany = new GPTRequest { Prompt = longPrompt, MaxTokens = 3000 };
+        await ia.QueryComplete(tooMany);
+        Assert.Equal(3960 - Tokenizer.GetTokenCount(longPrompt), tooMany.MaxTokens);
+
+        // The gpt-5-mini engine answers a request that names another model, at that engine's minimum temperature.
+        var named = await ia.QueryComplete(new GPTRequest { Prompt = "named model", ModelName = "gpt-4o" });
+        Assert.True(named.Success, named.FinishReason);
     }
 
     [Fact]
@@ -116,8 +140,9 @@ public class CompletionTests
         {
             var logged = db.Queries.Single(q => q.queryID == response.QueryID);
             Assert.Equal((user, prompt), (logged.userID, logged.Text));
-            Assert.Equal((8, 3, 5), (logged.TotalTokens, logged.QueryTokens, logged.ResponseTokens));
+            Assert.Equal((8, 3, 5, (byte?)1), (logged.TotalTokens, logged.QueryTokens, logged.ResponseTokens, logged.ChoiceCount));
         }
+        Assert.Equal(2, db.Users.Single(u => u.userID == user).QCount);
     }
 
     [Fact]

@@ -46,6 +46,11 @@ public class ServiceTests
         Assert.True(response.Success, response.FinishReason);
         Assert.Equal("one two [messages: 2]", response.Response);
         Assert.Equal(4, response.TokensUsed);
+
+        // gpt-4o's engine row allows 4000 tokens, so a limit of 10 after an 8-token prompt stays 10.
+        var named = new GPTRequest { Prompt = "one two three four five six seven eight", ModelName = "gpt-4o", MaxTokens = 10 };
+        Assert.Equal("one two three four five six seven eight [messages: 1]", (await azure.GetCompletion(named)).Response);
+        Assert.Equal(10, named.MaxTokens);
     }
 
     [Fact]
@@ -96,14 +101,12 @@ public class ServiceTests
         using var ollama = new OllamaClient(_fixture.Server.OllamaUrl);
         var first = await ollama.GetCompletion(new GPTRequest { Prompt = "first", StartChat = true, UserID = _fixture.MainUser });
         Assert.True(first.Success, first.Response);
-        ollama.ChatID = first.ChatID;
         var second = await ollama.GetCompletion(new GPTRequest { Prompt = "second", ChatID = first.ChatID, UserID = _fixture.MainUser });
         Assert.Equal("second [messages: 3]", second.Response);
 
         var smart = new SmartChat { AutoOptimizeMessages = false };
         smart.AddMessage("earlier question", "user");
         smart.AddMessage("earlier answer", "assistant");
-        ollama.ChatID = smart.ChatId;
         var withContext = await ollama.GetCompletion(new GPTRequest { Prompt = "next", ChatID = smart.ChatId, SmartChatObject = smart });
         Assert.Equal("next [messages: 3]", withContext.Response);
     }
@@ -132,6 +135,7 @@ public class ServiceTests
     public async Task TranslatesWithAzureAndDeepL()
     {
         AzureEngine.SubscriptionKey = "azure-key";
+        new AzureEngine().Dispose();
         iTranslator azure = new AzureEngine();
         Assert.Equal("[de] Good morning", azure.TranslateString("Good morning", "de"));
         Assert.Equal("[fr] Hello", await AzureEngine.TranslateTextAsync("Hello", "en", "fr"));
