@@ -35,13 +35,13 @@ namespace AssistantDLL7
                     throw new ArgumentOutOfRangeException(nameof(engine), engine, null);
             }
 
-            var agl = new AgenticRequest
+            var agenticRequest = new AgenticRequest
             {
                 Engine = engine,
                 Request = request
             };
 
-            Requests.Add(agl);
+            Requests.Add(agenticRequest);
         }
 
         public async Task<GPTResponse> Process()

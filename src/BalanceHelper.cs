@@ -66,8 +66,8 @@ namespace AssistantDLL7
         {
             using (IADBContext db = new IADBContext())
             {
-                var Users = db.Users.Where(q => q.TokenBudget.HasValue && q.Enabled && q.DailyTokens.HasValue).ToList();
-                foreach (var user in Users)
+                var users = db.Users.Where(q => q.TokenBudget.HasValue && q.Enabled && q.DailyTokens.HasValue).ToList();
+                foreach (var user in users)
                 {
                     if (user.TokenBudget.Value < user.DailyTokens.Value)
                     {
@@ -189,9 +189,9 @@ namespace AssistantDLL7
                 var chatCommand = db.ChatCommands.FirstOrDefault(q => q.Keyword == requestKey && q.macs.Any(x => x.Users.Any(x => x.userID == userID)));
                 if (chatCommand == null)
                     return null;
-                var interim = chatCommand.engine.ID;
-                WebCache.AddSlidingCache(interim, 1, cachekey, Microsoft.Extensions.Caching.Memory.CacheItemPriority.Normal);
-                return interim;
+                var engineUID = chatCommand.engine.ID;
+                WebCache.AddSlidingCache(engineUID, 1, cachekey, Microsoft.Extensions.Caching.Memory.CacheItemPriority.Normal);
+                return engineUID;
             }
         }
     }

@@ -588,17 +588,17 @@ namespace AssistantDLL7
         public async Task<ImageInfo> GenerateImageDallE(string prompt, ImageSize imageSize, string quality = "standard", string style = "vivid")
         {
 
-            GeneratedImageQuality qc;
+            GeneratedImageQuality imageQuality;
             switch (quality)
             {
                 case "standard":
-                    qc = GeneratedImageQuality.Standard;
+                    imageQuality = GeneratedImageQuality.Standard;
                     break;
                 case "hd":
-                    qc = GeneratedImageQuality.High;
+                    imageQuality = GeneratedImageQuality.High;
                     break;
                 default:
-                    qc = GeneratedImageQuality.Standard;
+                    imageQuality = GeneratedImageQuality.Standard;
                     break;
             }
 
@@ -633,17 +633,17 @@ namespace AssistantDLL7
                     break;
             }
 
-            GeneratedImageStyle st;
+            GeneratedImageStyle imageStyle;
             switch (style)
             {
                 case "vivid":
-                    st = GeneratedImageStyle.Vivid;
+                    imageStyle = GeneratedImageStyle.Vivid;
                     break;
                 case "natural":
-                    st = GeneratedImageStyle.Natural;
+                    imageStyle = GeneratedImageStyle.Natural;
                     break;
                 default:
-                    st = GeneratedImageStyle.Vivid;
+                    imageStyle = GeneratedImageStyle.Vivid;
                     break;
             }
 
@@ -652,8 +652,8 @@ namespace AssistantDLL7
                 var options = new ImageGenerationOptions()
                 {
                     Size = size,
-                    Quality = qc,
-                    Style = st
+                    Quality = imageQuality,
+                    Style = imageStyle
                 };
                 var imageResult = await _imageClient.GenerateImageAsync(prompt, options);
 

@@ -157,8 +157,8 @@ public class ChatGPTAzure
         using (IADBContext db = new(Constants.ConnString))
         {
             var modelName = request.ModelName;
-            var _modelID = db.Engines.Where(q => q.ID == modelName).Select(q => q.engineID).FirstOrDefault();
-            var engineRow = db.Engines.Where(q => q.engineID == _modelID).FirstOrDefault();
+            var modelID = db.Engines.Where(q => q.ID == modelName).Select(q => q.engineID).FirstOrDefault();
+            var engineRow = db.Engines.Where(q => q.engineID == modelID).FirstOrDefault();
 
             if (engineRow == null)
                 return false;

@@ -130,14 +130,14 @@ namespace AssistantDLL7
                 using var response = await _httpClient.SendAsync(request);
 
                 string responsejson = await response.Content.ReadAsStringAsync();
-                var myBoolean = response.IsSuccessStatusCode;
+                var success = response.IsSuccessStatusCode;
 
-                var Response = new Newtonsoft.Json.JsonSerializer().Deserialize<OAIResponse>(new Newtonsoft.Json.JsonTextReader(new StringReader(responsejson)));
+                var oaiResponse = new Newtonsoft.Json.JsonSerializer().Deserialize<OAIResponse>(new Newtonsoft.Json.JsonTextReader(new StringReader(responsejson)));
 
-                gptResponse.Success = myBoolean;
-                if (myBoolean && Response != null && Response.choices != null && Response.choices.Count > 0)
+                gptResponse.Success = success;
+                if (success && oaiResponse != null && oaiResponse.choices != null && oaiResponse.choices.Count > 0)
                 {
-                    gptResponse.Response = Response.choices[0].text;
+                    gptResponse.Response = oaiResponse.choices[0].text;
                 }
                 else
                 {
@@ -146,15 +146,15 @@ namespace AssistantDLL7
 
                 gptResponse.StopTimer();
 
-                if (myBoolean)
+                if (success)
                 {
                     byte choices = 0;
-                    if (Response != null && myBoolean && Response.choices != null)
+                    if (oaiResponse != null && success && oaiResponse.choices != null)
                     {
-                        choices = Convert.ToByte(Response.choices.Count());
+                        choices = Convert.ToByte(oaiResponse.choices.Count());
                     }
 
-                    await BalanceHelper.LogQuery(true, choices, prompt, gptResponse.Response, Response.usage.total_tokens, Response.usage.prompt_tokens, Response.usage.completion_tokens, userID, trace);
+                    await BalanceHelper.LogQuery(true, choices, prompt, gptResponse.Response, oaiResponse.usage.total_tokens, oaiResponse.usage.prompt_tokens, oaiResponse.usage.completion_tokens, userID, trace);
                 }
                 else
                 {

@@ -405,11 +405,11 @@ namespace AssistantDLL7
                 // Start new chat if requested
                 if (request.StartChat)
                 {
-                    var h = new ChatManager();
-                    var p = h.CreateChat(request.UserID, _modelID);
-                    result.ChatID = p.Item2;
-                    request.ChatID = p.Item2;
-                    chatRowID = p.Item1;
+                    var chatManager = new ChatManager();
+                    var chatResult = chatManager.CreateChat(request.UserID, _modelID);
+                    result.ChatID = chatResult.Item2;
+                    request.ChatID = chatResult.Item2;
+                    chatRowID = chatResult.Item1;
                 }
 
                 // Log the query

@@ -387,23 +387,23 @@ namespace AssistantDLL7
             //Optimize the message using ChatGPT
             ChatGPT4Client client = new ChatGPT4Client(SmartChat.ModelName);
 
-            var gr = new GPTRequest();
+            var request = new GPTRequest();
             // The budget scales with the message: a 120-token message allows 240 tokens in total
             // and at most 120 in the reply, so the reply cannot be longer than the input.
-            gr.MaxTokens = Tokens * 2; //max total tokens
-            gr.MaxTokensOutput = Tokens; //aggressive compression
-            gr.Temperature = 0m; //deterministic
-            gr.TopP = 1m;
-            gr.ModelName = SmartChat.ModelName;
-            gr.ChatID = Constants.NoChat;
+            request.MaxTokens = Tokens * 2; //max total tokens
+            request.MaxTokensOutput = Tokens; //aggressive compression
+            request.Temperature = 0m; //deterministic
+            request.TopP = 1m;
+            request.ModelName = SmartChat.ModelName;
+            request.ChatID = Constants.NoChat;
 
             //Create instruction for assistance how to compress the message
             string compressAssistance = "Rewrite user's message in shortest form, so that meaning wouldn't be lost for GPT model (message will be used by ChatGPT).";
-            gr.PromptAssistance = compressAssistance;
-            gr.Prompt = Message;
+            request.PromptAssistance = compressAssistance;
+            request.Prompt = Message;
             // Result blocks the calling thread until the request completes, so AddMessage and
             // OptimizeMessagesForGPT are synchronous around the model call.
-            var result = client.GetCompletion(gr).Result;
+            var result = client.GetCompletion(request).Result;
 
             //Check if message is sent
             if (!result.Success)

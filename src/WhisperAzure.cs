@@ -32,7 +32,7 @@ public class WhisperAzure
         var openAIClient = new AzureOpenAIClient(uri, credential);
         var audioClient = openAIClient.GetAudioClient(DeploymentName);
         using var audioStream = File.OpenRead(audioFileName);
-        var audioFilename = Path.GetFileName(audioFileName);
+        var uploadName = Path.GetFileName(audioFileName);
         var op = new AudioTranscriptionOptions
         {
             Prompt = prompt,
@@ -40,7 +40,7 @@ public class WhisperAzure
             Language = languageCode,
             ResponseFormat = AudioTranscriptionFormat.Text
         };
-        var response = await audioClient.TranscribeAudioAsync(audioStream, audioFilename, op);
+        var response = await audioClient.TranscribeAudioAsync(audioStream, uploadName, op);
         return response.Value.Text;
     }
 }

@@ -27,7 +27,7 @@ public class WhisperCloud
         var api = new OpenAIClient(_apiKey);
         var audioClient = api.GetAudioClient(_modelName);
         using var audioStream = File.OpenRead(audioFileName);
-        var audioFilename = Path.GetFileName(audioFileName);
+        var uploadName = Path.GetFileName(audioFileName);
         var op = new AudioTranscriptionOptions
         {
             Prompt = prompt,
@@ -38,7 +38,7 @@ public class WhisperCloud
         var result = new AudioTranscriptionResult();
         try
         {
-            var response = await audioClient.TranscribeAudioAsync(audioStream, audioFilename, op);
+            var response = await audioClient.TranscribeAudioAsync(audioStream, uploadName, op);
             // An empty transcript counts as failure, but Language, Duration and Text are still
             // copied into the result.
             if (response.Value == null || string.IsNullOrEmpty(response.Value.Text))

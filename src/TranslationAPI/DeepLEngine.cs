@@ -79,13 +79,13 @@ public class DeepLEngine : iTranslator, IDisposable
     /// <returns></returns>
     private List<DeepL.Model.TargetLanguage> GetTargetLanguages()
     {
-        var targetLangs = Path.Combine(WorkingDirectory, "targetlangs.json");
+        var targetLangsFile = Path.Combine(WorkingDirectory, "targetlangs.json");
 
         try
         {
-            if (File.Exists(targetLangs))
+            if (File.Exists(targetLangsFile))
             {
-                var ret = JsonConvert.DeserializeObject<List<DeepL.Model.TargetLanguage>>(File.ReadAllText(targetLangs));
+                var ret = JsonConvert.DeserializeObject<List<DeepL.Model.TargetLanguage>>(File.ReadAllText(targetLangsFile));
                 if (ret != null)
                     return ret;
             }
@@ -97,7 +97,7 @@ public class DeepLEngine : iTranslator, IDisposable
 
         try
         {
-            File.WriteAllText(targetLangs, JsonConvert.SerializeObject(langs));
+            File.WriteAllText(targetLangsFile, JsonConvert.SerializeObject(langs));
         }
         catch (Exception) { }
 
