@@ -47,7 +47,6 @@ namespace AssistantDLL7
         public async Task<GPTResponse> Process()
         {
             GPTResponse gptResponse = null;
-            var Results = new List<string>();
 
 
             for (int i = 0; i < Requests.Count; i++)

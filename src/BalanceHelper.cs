@@ -16,7 +16,7 @@ namespace AssistantDLL7
                 int qb = Convert.ToInt32(Convert.ToDouble(balance * -1) / 100 * qLength);
                 if (qb < 1)
                 {
-                    qb = Convert.ToInt32(qLength);
+                    qb = qLength;
                 }
 
                 balance = qb;

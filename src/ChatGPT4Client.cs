@@ -95,30 +95,26 @@ namespace AssistantDLL7
                     {
                         if (!BalanceHelper.CheckBalance(request.UserID, request.MaxTokens, BalanceHelper.CountWords(request.Prompt)))
                         {
-                            result = new GPTResponse() { Success = false, FinishReason = "Insufficient budget", Response = "Error: too many requests. Try again later." };
-                            return result;
+                            return new GPTResponse() { Success = false, FinishReason = "Insufficient budget", Response = "Error: too many requests. Try again later." };
                         }
                     }
                     else
                     {
                         if (!BalanceHelper.CheckBalance(request.UserID, request.MaxTokens, 0))
                         {
-                            result = new GPTResponse() { Success = false, FinishReason = "Insufficient budget", Response = "Error: too many requests. Try again later." };
-                            return result;
+                            return new GPTResponse() { Success = false, FinishReason = "Insufficient budget", Response = "Error: too many requests. Try again later." };
                         }
                     }
                 }
             }
             if (request.StartChat && request.UserID <= 0)
             {
-                result = new GPTResponse() { Success = false, Response = "Error: only users can create chats." };
-                return result;
+                return new GPTResponse() { Success = false, Response = "Error: only users can create chats." };
             }
 
             if (_modelID == 0)
             {
-                result = new GPTResponse() { Success = false, Response = "Error: invalid model, IA set up not completed on server." };
-                return result;
+                return new GPTResponse() { Success = false, Response = "Error: invalid model, IA set up not completed on server." };
             }
 
 
@@ -158,8 +154,7 @@ namespace AssistantDLL7
             result = new GPTResponse();
             if (OfflineMode)
             {
-                result = GetDemoGPTResponse(_defaultModel);
-                return result;
+                return GetDemoGPTResponse(_defaultModel);
             }
 
             // Запрашиваем
@@ -242,7 +237,7 @@ namespace AssistantDLL7
                     return false;
                 }
 
-                int engineMaxReqTokens = engine.MaxTokensReq != null ? (int)((int)engine.MaxTokensReq / 100 * 99) : 4000;
+                int engineMaxReqTokens = engine.MaxTokensReq != null ? (int)engine.MaxTokensReq / 100 * 99 : 4000;
                 int requestInTokens = Tokenizer.GetTokenCount(request.Prompt, "cl100k_base");
                 if (!string.IsNullOrEmpty(request.PromptAssistance))
                     requestInTokens += Tokenizer.GetTokenCount(request.PromptAssistance, "cl100k_base");
@@ -309,8 +304,7 @@ namespace AssistantDLL7
                         var chat = db.Chats.Where(q => q.UID == request.ChatID && q.Deleted == false).FirstOrDefault();
                         if (chat == null)
                         {
-                            result = new GPTResponse() { Success = false, Response = "Error: Chat does not exist. Start new chat and try again.", FinishReason = "" };
-                            return result;
+                            return new GPTResponse() { Success = false, Response = "Error: Chat does not exist. Start new chat and try again.", FinishReason = "" };
                         }
 
                         chatRowID = chat.chatID;
@@ -417,8 +411,7 @@ namespace AssistantDLL7
             result = new GPTResponse();
             if (OfflineMode)
             {
-                result = GetDemoGPTResponse(usingModel);
-                return result;
+                return GetDemoGPTResponse(usingModel);
             }
 
             // Запрашиваем

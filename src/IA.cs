@@ -23,9 +23,7 @@ namespace AssistantDLL7
         public Guid NoChat => Constants.NoChat;
         public int GetTokenCount(string prompt)
         {
-#pragma warning disable CS0618 // Type or member is obsolete
             return Tokenizer.GetTokenCount(prompt, "cl100k_base");
-#pragma warning restore CS0618 // Type or member is obsolete
         }
         public IA(string serviceUID, string userName)
         {
@@ -54,7 +52,6 @@ namespace AssistantDLL7
             request.UserID = _userID;
             var engineKey = BalanceHelper.GetUserAPIKey(_userID, engineUID);
             var chat = new ChatGPT4Client(engineUID, engineKey);
-            request.UserID = _userID;
             if (_userID > 0)
             {
                 if (request.ChatID != Guid.Empty && request.ChatID != Constants.NoChat)

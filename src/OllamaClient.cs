@@ -285,8 +285,7 @@ namespace AssistantDLL7
                         request.UserID, 
                         haveTrace, 
                         true);
-                    var queryID = logTask.Result;
-                    result.QueryID = queryID;
+                    result.QueryID = logTask.Result;
                 }
 
                 return result;
@@ -433,8 +432,7 @@ namespace AssistantDLL7
                         haveTrace, 
                         true);
 
-                    var queryID = logTask.Result;
-                    result.QueryID = queryID;
+                    result.QueryID = logTask.Result;
                 }
 
                 // Join the answered turn to its chat, so that the next turn reads it as history

@@ -375,10 +375,9 @@ namespace AssistantDLL7
             Tokens = Tokenizer.GetTokenCount(Message);
             TokensOptimized = Tokens;
 
-            // The non-short-circuit & gives the same result as && here; with force true the
-            // threshold is skipped, and without it a 30-token message under a threshold of 50
-            // stops here.
-            if (Tokens < OptimizeIfTokensGreaterThan & !force)
+            // With force true the threshold is skipped, and without it a 30-token message under
+            // a threshold of 50 stops here.
+            if (Tokens < OptimizeIfTokensGreaterThan && !force)
             {
                 LastErrorMessage = "Message has less tokens than required for optimization.";
                 return false; //Not enough tokens for optimization
@@ -576,8 +575,7 @@ namespace AssistantDLL7
             // The encoding is chosen from the model name, while GetTokenCount below takes an
             // encoding name directly.
             var encoding = TiktokenSharp.TikToken.EncodingForModel(modelName);
-            int tokenCount = encoding.Encode(text).Count;
-            return tokenCount;
+            return encoding.Encode(text).Count;
         }
 
         public static int GetTokenCount(string text, string tokenBaseName = "cl100k_base")
@@ -589,8 +587,7 @@ namespace AssistantDLL7
             }
 
             var encoding = TiktokenSharp.TikToken.GetEncoding(tokenBaseName);
-            int tokenCount = encoding.Encode(text).Count;
-            return tokenCount;
+            return encoding.Encode(text).Count;
         }
     }
 }
