@@ -60,7 +60,7 @@ public class ChatGPTAzure
 
     public async Task<GPTResponse> GetCompletion(GPTRequest request)
     {
-        // Create Azure OpenAI client using OpenAI package as per guidance
+        // Create Azure OpenAI client using OpenAI package
         var endpoint = new Uri($"https://{ResourceName}.openai.azure.com/");
         var azureClient = new AzureOpenAIClient(endpoint, new AzureKeyCredential(ApiKey));
         

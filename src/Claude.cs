@@ -41,7 +41,7 @@ public class Claude
         };
     }
 
-    // New method for simplified completion with separate model parameter
+    // Simplified completion with separate model parameter
     public async Task<string> GetCompletionSimple(string prompt, int maxTokens = 0, string model = DefaultModel)
     {
         if (maxTokens == 0)

@@ -32,7 +32,6 @@ public class GPTRequest
 
     public string DeploymentName { get; set; } // Microsoft / AzureAI only
 
-    // Part of IsAgenticWork - 2025-04-30
     public SmartChat? SmartChatObject { get; set; }
     public string? ImageURL { get; set; }
     public byte[]? ImageContent { get; set; }
